@@ -12,11 +12,14 @@ namespace EvraRia
         /// </summary>
         public static void Create(string folder, string name, string installDir)
         {
-            Directory.CreateDirectory(folder);
-
-            // Returns with no shortcut and no error if WScript.Shell is not registered on this PC.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            // Returns with no shortcut and no error if WScript.Shell is not registered on this PC;
+            // a look-up that fails counts as not registered. Nothing is created in that case.
+            Type shellType;
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+            catch { shellType = null; }
             if (shellType == null) return;
+
+            Directory.CreateDirectory(folder);
 
             object shell = Activator.CreateInstance(shellType);
             // CreateShortcut only builds the object in memory; nothing is on disk until Save.
