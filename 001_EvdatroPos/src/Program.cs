@@ -598,10 +598,15 @@ namespace EvdatroPos
         [Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99")]
         interface IPropertyStore
         {
+            [PreserveSig]
             int GetCount(out uint count);
+            [PreserveSig]
             int GetAt(uint index, out PROPERTYKEY key);
+            [PreserveSig]
             int GetValue(ref PROPERTYKEY key, out PROPVARIANT value);
+            [PreserveSig]
             int SetValue(ref PROPERTYKEY key, ref PROPVARIANT value);
+            [PreserveSig]
             int Commit();
         }
 
@@ -707,11 +712,13 @@ namespace EvdatroPos
 
                 try
                 {
-                    Process p = Process.GetProcessById((int)pid);
-                    string name = p.ProcessName.ToLowerInvariant();
-                    // A process that has exited or cannot be opened makes GetProcessById or
-                    // ProcessName throw. Such windows are skipped.
-                    if (name != "msedge" && name != "chrome") return true;
+                    using (Process p = Process.GetProcessById((int)pid))
+                    {
+                        string name = p.ProcessName.ToLowerInvariant();
+                        // A process that has exited or cannot be opened makes GetProcessById or
+                        // ProcessName throw. Such windows are skipped.
+                        if (name != "msedge" && name != "chrome") return true;
+                    }
                 }
                 catch { return true; }
 

@@ -219,11 +219,12 @@ namespace EvraRia
 
                 using (Process p = Process.Start(psi))
                 {
-                    // Output is read to the end before waiting, so a full output pipe cannot stall
-                    // the child.
-                    string output = p.StandardOutput.ReadToEnd();
-                    // The wait is capped at 60 seconds.
+                    // Output is read to the end while waiting, so a full output pipe cannot stall
+                    // the child, and a child that keeps it open cannot stall the installer.
+                    System.Threading.Tasks.Task<string> reading = p.StandardOutput.ReadToEndAsync();
+                    // The wait is capped at 60 seconds; output still open then counts as none.
                     p.WaitForExit(60000);
+                    string output = reading.Wait(1000) ? reading.Result : "";
                     // The raw output is kept in the temp folder for later inspection.
                     File.WriteAllText(report, output);
 

@@ -102,6 +102,11 @@ namespace EvraRia
             close.Text = "Cancel";
             close.SetBounds(418, 292, 82, 28);
             close.Click += delegate { Close(); };
+            // The window's own close follows the Cancel button: not while the install runs.
+            FormClosing += delegate(object sender, FormClosingEventArgs e)
+            {
+                if (!close.Enabled && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+            };
 
             Controls.AddRange(new Control[] {
                 title, sub, l1, url, hint, example, desktop, startup, kiosk,
@@ -180,6 +185,7 @@ namespace EvraRia
         private void SetBusy(bool busy)
         {
             install.Enabled = !busy;
+            close.Enabled = !busy;
             url.Enabled = !busy;
             port.Enabled = !busy;
             desktop.Enabled = !busy;
@@ -204,7 +210,8 @@ namespace EvraRia
             // status.Text still holds the last progress line, the self-test result, so it stays
             // visible.
             status.Text = "Done. " + status.Text
-                        + "\nOpen the till from the Evdatro POS icon on the desktop.";
+                        + (options.DesktopIcon ? "\nOpen the till from the Evdatro POS icon on the desktop."
+                                               : "\nOpen the till from Evdatro in the Start menu.");
             install.Visible = false;
             close.Text = "Finish";
 
