@@ -52,9 +52,9 @@ namespace EvraRia
             sub.ForeColor = SystemColors.GrayText;
             sub.SetBounds(20, 44, 480, 36);
 
-            Label l1 = new Label();
-            l1.Text = "Address of the Evdatro system on the server:";
-            l1.SetBounds(20, 90, 480, 18);
+            Label urlLabel = new Label();
+            urlLabel.Text = "Address of the Evdatro system on the server:";
+            urlLabel.SetBounds(20, 90, 480, 18);
 
             url.Text = options.ServerUrl != "" ? options.ServerUrl : ExistingServerUrl();
             url.SetBounds(20, 110, 480, 24);
@@ -81,9 +81,9 @@ namespace EvraRia
             kiosk.Checked = options.Kiosk;
             kiosk.SetBounds(290, 180, 210, 22);
 
-            Label l2 = new Label();
-            l2.Text = "Print service port:";
-            l2.SetBounds(290, 205, 110, 18);
+            Label portLabel = new Label();
+            portLabel.Text = "Print service port:";
+            portLabel.SetBounds(290, 205, 110, 18);
 
             port.Text = options.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
             port.SetBounds(400, 202, 60, 22);
@@ -109,8 +109,8 @@ namespace EvraRia
             };
 
             Controls.AddRange(new Control[] {
-                title, sub, l1, url, hint, example, desktop, startup, kiosk,
-                l2, port, progress, status, install, close
+                title, sub, urlLabel, url, hint, example, desktop, startup, kiosk,
+                portLabel, port, progress, status, install, close
             });
             AcceptButton = install;
         }
