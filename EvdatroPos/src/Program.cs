@@ -56,8 +56,7 @@ namespace EvdatroPos
                     {
                         // OpenExisting throws when no event by that name exists, and the catch
                         // shows a message instead.
-                        EventWaitHandle h = EventWaitHandle.OpenExisting(ActivateSignal);
-                        h.Set();
+                        EventWaitHandle.OpenExisting(ActivateSignal).Set();
                     }
                     catch
                     {
@@ -653,8 +652,7 @@ namespace EvdatroPos
             try
             {
                 // A relative or malformed URL throws here, and then no window is watched.
-                Uri u = new Uri(url);
-                host = u.Host;
+                host = new Uri(url).Host;
             }
             catch
             {

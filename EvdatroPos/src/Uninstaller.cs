@@ -14,7 +14,6 @@ namespace EvdatroPos
     {
         /// <summary>The installer's Add/Remove key (EvraRia's Setup.RegistryKey).</summary>
         const string RegistryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\EvdatroPOSClient";
-        const string ShortcutName = "Evdatro Client";
 
         public static int Run(string[] args)
         {
@@ -33,8 +32,8 @@ namespace EvdatroPos
             {
                 StopOtherCopies();
 
-                DeleteFile(Environment.SpecialFolder.DesktopDirectory, ShortcutName + ".lnk");
-                DeleteFile(Environment.SpecialFolder.Startup, ShortcutName + ".lnk");
+                DeleteFile(Environment.SpecialFolder.DesktopDirectory, Program.ShortName + ".lnk");
+                DeleteFile(Environment.SpecialFolder.Startup, Program.ShortName + ".lnk");
                 string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
                 // An empty path (no such folder here) would mean the current folder.
                 if (programs != "" && Directory.Exists(Path.Combine(programs, "Evdatro")))

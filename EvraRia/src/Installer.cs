@@ -105,8 +105,7 @@ namespace EvraRia
         {
             Directory.CreateDirectory(installDir);
 
-            Assembly self = Assembly.GetExecutingAssembly();
-            using (Stream payload = self.GetManifestResourceStream("payload"))
+            using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload"))
             {
                 if (payload == null)
                     throw new Exception("This installer is damaged - it carries no files. Get a fresh copy.");
