@@ -21,13 +21,13 @@ namespace Tests
             {
                 string dir = m.Layout(Config(18301, ""));
                 string output;
-                Assert.Equal(0, m.Run(Path.Combine(dir, "EvdatroPos.exe"), "test", 18301, out output));
+                Assert.Equal(0, m.Run(Path.Combine(dir, "EvdatroPos.exe"), "test", out output));
                 Assert.EndsWith("status        : OK", output.Trim());
                 Assert.Contains("server_url    : " + Till, output);
                 Assert.Null(Machine.PrinterList(18301));
 
                 File.Delete(Path.Combine(dir, "php/php.exe"));
-                Assert.Equal(1, m.Run(Path.Combine(dir, "EvdatroPos.exe"), "/test", 18301, out output));
+                Assert.Equal(1, m.Run(Path.Combine(dir, "EvdatroPos.exe"), "/test", out output));
                 Assert.Contains("status        : FAILED - The bundled PHP runtime is missing", output);
             }
         }
@@ -39,7 +39,7 @@ namespace Tests
             {
                 string dir = m.Layout(Config(18302, ", \"kiosk\": true"));
                 string browserArgs = m.FakeBrowser();
-                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "", 18302);
+                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "");
 
                 Assert.True(Machine.WaitFor(delegate { return File.Exists(browserArgs); }), "no browser started");
                 Assert.Contains("\"success\":true", Machine.PrinterList(18302));
@@ -60,7 +60,7 @@ namespace Tests
             using (Machine m = new Machine())
             {
                 string dir = m.Layout("{\"print_port\": 18303}");
-                Process p = m.Start(Path.Combine(dir, "EvdatroPos.exe"), "", 18303);
+                Process p = m.Start(Path.Combine(dir, "EvdatroPos.exe"), "");
                 Machine.Keys("^Evdatro Client$", "Tab Return");
                 Assert.True(p.WaitForExit(30000));
                 Assert.Equal(1, p.ExitCode);
@@ -75,7 +75,7 @@ namespace Tests
             {
                 string dir = m.Layout(Config(18304, ""));
                 string browserArgs = m.FakeBrowser();
-                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "printonly", 18304);
+                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "printonly");
 
                 Assert.True(Machine.WaitFor(delegate { return Machine.PrinterList(18304) != null; }));
                 System.Threading.Thread.Sleep(2000);
@@ -92,13 +92,13 @@ namespace Tests
                 string config = Path.Combine(dir, "config.json");
                 string browserArgs = m.FakeBrowser();
 
-                Process p = m.Start(Path.Combine(dir, "EvdatroPos.exe"), "settings", 18305);
+                Process p = m.Start(Path.Combine(dir, "EvdatroPos.exe"), "settings");
                 Machine.Keys("setup", "Escape");
                 Assert.True(p.WaitForExit(30000));
                 Assert.Equal(0, p.ExitCode);
                 Assert.Equal(Config(18305, ""), File.ReadAllText(config));
 
-                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "--Settings", 18305);
+                m.Start(Path.Combine(dir, "EvdatroPos.exe"), "--Settings");
                 Machine.Keys("setup", "Return");
                 Assert.True(Machine.WaitFor(delegate { return File.Exists(browserArgs); }), "no browser started");
                 Assert.Contains("\"show_tray_icon\": true", File.ReadAllText(config));

@@ -21,7 +21,6 @@ namespace Tests
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "evdatro-test-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> started = new List<Process>();
-        readonly List<int> ports = new List<int>();
 
         public Machine()
         {
@@ -59,7 +58,7 @@ namespace Tests
             return exe + ".args";
         }
 
-        public Process Start(string exe, string args, int port)
+        public Process Start(string exe, string args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
             psi.UseShellExecute = false;
@@ -71,14 +70,13 @@ namespace Tests
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process p = Process.Start(psi);
             started.Add(p);
-            ports.Add(port);
             return p;
         }
 
         /// <summary>Runs to the end; returns the exit code, with standard output in output.</summary>
-        public int Run(string exe, string args, int port, out string output)
+        public int Run(string exe, string args, out string output)
         {
-            Process p = Start(exe, args, port);
+            Process p = Start(exe, args);
             output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(120000), "still running: " + exe + " " + args);
             return p.ExitCode;
@@ -119,9 +117,9 @@ namespace Tests
         {
             foreach (Process p in started)
                 try { if (!p.HasExited) p.Kill(); } catch { }
-            // A killed client leaves its PHP server behind.
-            foreach (int port in ports)
-                Process.Start("pkill", "-f \"S 127.0.0.1:" + port + "\"").WaitForExit();
+            // A killed client leaves its PHP server behind, and a client started by the installer
+            // is not in started: every program run from this machine's folder goes.
+            Process.Start("pkill", "-9 -f \"" + Home + "/\"").WaitForExit();
             try { Directory.Delete(Home, true); } catch { }
         }
     }

@@ -18,10 +18,10 @@ namespace Tests
             {
                 string dir = Path.Combine(m.Home, "Evdatro POS");
                 string output;
-                Assert.Equal(1, m.Run(Machine.InstallerExe, "/silent", 18311, out output));
+                Assert.Equal(1, m.Run(Machine.InstallerExe, "/silent", out output));
                 Assert.Equal("FAILED: No server address was given.", output.Trim());
 
-                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " /port=18311 \"/dir=" + dir + "\"", 18311, out output));
+                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " /port=18311 \"/dir=" + dir + "\"", out output));
                 string[] lines = output.Trim().Split('\n');
                 Assert.Equal("Printing works on this computer - no XAMPP needed.", lines[lines.Length - 1]);
                 Assert.True(File.Exists(Path.Combine(dir, "php/php.exe")));
@@ -33,7 +33,7 @@ namespace Tests
 
                 // An update keeps the printers already set up on this computer.
                 File.WriteAllText(Path.Combine(dir, "print-new/data/printers.json"), "[{\"name\":\"Front\"}]");
-                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " \"/dir=" + dir + "\"", 18181, out output));
+                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " \"/dir=" + dir + "\"", out output));
                 Assert.Contains("Kept the printers already set up on this computer.", output);
                 Assert.Equal("[{\"name\":\"Front\"}]", File.ReadAllText(Path.Combine(dir, "print-new/data/printers.json")));
             }
@@ -50,13 +50,12 @@ namespace Tests
                 string dir = Path.Combine(m.Home, "client");
                 m.FakeBrowser();
 
-                Process setup = m.Start(Machine.InstallerExe, "/port=18312 /dir=" + dir, 18312);
+                Process setup = m.Start(Machine.InstallerExe, "/port=18312 /dir=" + dir);
                 Machine.Keys("setup", "Return");
                 Machine.Keys("^Evdatro POS Client$", "Return");
                 Assert.True(setup.WaitForExit(60000));
                 Assert.Contains("\"server_url\": \"" + Till + "\"", File.ReadAllText(Path.Combine(dir, "config.json")));
                 Assert.True(Machine.WaitFor(delegate { return Machine.PrinterList(18312) != null; }), "client not started");
-                foreach (Process p in Process.GetProcessesByName("EvdatroPos")) p.Kill();
             }
         }
 
@@ -69,15 +68,15 @@ namespace Tests
                 string exe = Path.Combine(dir, "EvdatroPos.exe");
                 string profile = Path.Combine(m.LocalData, "Evdatro POS Client/browser/Default");
                 string output;
-                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " /port=18313 /dir=" + dir, 18313, out output));
+                Assert.Equal(0, m.Run(Machine.InstallerExe, "/silent /url=" + Till + " /port=18313 /dir=" + dir, out output));
                 Directory.CreateDirectory(profile);
 
-                Process p = m.Start(exe, "uninstall", 18313);
+                Process p = m.Start(exe, "uninstall");
                 Machine.Keys("^Evdatro POS Client$", "Tab Return");
                 Assert.True(p.WaitForExit(30000));
                 Assert.True(File.Exists(exe));
 
-                Assert.Equal(0, m.Run(exe, "uninstall /silent", 18313, out output));
+                Assert.Equal(0, m.Run(exe, "uninstall /silent", out output));
                 Assert.False(Directory.Exists(dir));
                 Assert.False(Directory.Exists(Path.Combine(m.Home, AddRemoveKey)));
                 Assert.False(Directory.Exists(profile));
